@@ -19,13 +19,11 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
 
         public BepInPlugin(string GUID, string Name, string Version)
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
     }
 
@@ -34,8 +32,7 @@ namespace BepInEx
     {
         public enum DependencyFlags
         {
-            HardDependency = 1,
-            SoftDependency = 2
+            HardDependency = 1
         }
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags) { }
@@ -43,7 +40,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         /// <summary>
         /// The path of the DLL the plugin was loaded from.
         /// </summary>
@@ -108,7 +104,7 @@ namespace BepInEx.Bootstrap
                 foreach (Type type in assembly.GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null))
                 {
                     BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
-                    PluginInfo info = new PluginInfo { Metadata = metadata, Location = assembly.Location };
+                    PluginInfo info = new PluginInfo { Location = assembly.Location };
                     PluginInfos[metadata.GUID] = info;
                     GameObject holder = new GameObject(metadata.GUID);
                     UnityEngine.Object.DontDestroyOnLoad(holder);

@@ -172,7 +172,6 @@ namespace Reptile
     {
         public enum PinType
         {
-            GraffitiPin,
             StoryObjectivePin
         }
 

@@ -176,9 +176,7 @@ namespace UnityEngine
         }
     }
 
-    public class YieldInstruction { }
-
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         internal MonoBehaviour owner;
         internal IEnumerator routine;
@@ -208,7 +206,7 @@ namespace UnityEngine
         }
     }
 
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         internal readonly float seconds;
 
@@ -218,7 +216,7 @@ namespace UnityEngine
         }
     }
 
-    public class AsyncOperation : YieldInstruction
+    public class AsyncOperation
     {
         public bool isDone { get; internal set; }
     }
@@ -605,15 +603,13 @@ namespace UnityEngine.SceneManagement
     {
         internal List<GameObject> objects;
 
-        public string name { get; internal set; }
-
         public GameObject[] GetRootGameObjects() => objects.Where(go => go && go.transform.parent == null).ToArray();
     }
 
     public static class SceneManager
     {
-        private static Scene activeScene = NewScene("Main");
-        private static readonly Scene dontDestroyOnLoad = NewScene("DontDestroyOnLoad");
+        private static Scene activeScene = NewScene();
+        private static readonly Scene dontDestroyOnLoad = NewScene();
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
 
@@ -621,19 +617,18 @@ namespace UnityEngine.SceneManagement
         /// Loads a scene whose objects the host creates in build. A Single load first destroys the
         /// objects of the loaded scenes, except those kept with DontDestroyOnLoad.
         /// </summary>
-        public static Scene LoadScene(string sceneName, LoadSceneMode mode, Action build)
+        public static void LoadScene(string sceneName, LoadSceneMode mode, Action build)
         {
             if (mode == LoadSceneMode.Single)
             {
                 foreach (GameObject go in GameObject.all.Where(go => !dontDestroyOnLoad.objects.Contains(go)).ToList()) go.DestroyNow();
             }
-            activeScene = NewScene(sceneName);
+            activeScene = NewScene();
             build();
             sceneLoaded?.Invoke(activeScene, mode);
-            return activeScene;
         }
 
-        private static Scene NewScene(string name) => new Scene { name = name, objects = new List<GameObject>() };
+        private static Scene NewScene() => new Scene { objects = new List<GameObject>() };
 
         internal static void AddToActiveScene(GameObject go)
         {
@@ -650,7 +645,7 @@ namespace UnityEngine.SceneManagement
         {
             sceneLoaded = null;
             dontDestroyOnLoad.objects.Clear();
-            activeScene = NewScene("Main");
+            activeScene = NewScene();
         }
     }
 }
@@ -664,7 +659,6 @@ namespace UnityEngine.Networking
             InProgress,
             Success,
             ConnectionError,
-            ProtocolError,
             DataProcessingError
         }
 
