@@ -18,7 +18,7 @@ namespace Example
     /// </summary>
     public class Host
     {
-        public const float FrameTime = 1f / 60f;
+        private const float FrameTime = 1f / 60f;
 
         public readonly Phone phone;
         public Player player;

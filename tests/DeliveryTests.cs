@@ -10,10 +10,9 @@ namespace TelroVex.Tests
     public class DeliveryTests : PluginTest
     {
         private static readonly Vector3 Cafe = new Vector3(10, 0, 0);
-        private static readonly Vector3 Shop = new Vector3(0, 0, 40);
 
         /// <summary>
-        /// Locations at Cafe and Shop; the player starts at the origin.
+        /// Locations at Cafe (10,0,0) and Shop (0,0,40); the player starts at the origin.
         /// </summary>
         private void Locations(string cafeTag = "[HIDEOUT]", string shopTag = "[HIDEOUT]")
         {
