@@ -1006,7 +1006,7 @@ namespace TelroVex
                     rb.velocity = Vector3.zero;
 
                     // Play the item sound once, one second into the dance
-                    if (itemSoundToPlay != null && audioSource != null && elapsedTime >= 1.0f && elapsedTime - Time.deltaTime < 1.0f)
+                    if (itemSoundToPlay != null && audioSource != null && elapsedTime >= 1.0f)
                     {
                         // The item sound plays on the first frame whose accumulated time crosses
                         // 1.0 s. The clip is then cleared, so it plays at most once per dance.
