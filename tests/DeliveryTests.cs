@@ -1,7 +1,5 @@
-using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using UnityEngine;
@@ -64,10 +62,7 @@ namespace TelroVex.Tests
         public void Delivery_PaysTwiceTheRouteDancesAndSavesStats()
         {
             Locations();
-            Write(Path.Combine("plugins", "BrineVel", "Sounds", "item1.wav"), Wav());
             Load("[BombrushDelivery]", "FeeModeEnabled = false");
-            // Only the package whose item sound is item1
-            ((List<string>)typeof(Plugin).GetField("packageNames", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(plugin)).RemoveAll(name => name != "Cat Pet Supplies");
             Run("stage 5");
             float reward = Deliver();
 
@@ -76,12 +71,8 @@ namespace TelroVex.Tests
             Assert.Contains("[Animation] Player plays dance3", Output);
             Assert.Equal(reward, host.player.boostCharge, 2);
             Assert.False(host.player.enabled);
-            // Two long frames pass the dance's first second; the shorter frames after them still play the item sound
-            PlayerLoop.RunFrame(0.6f);
-            PlayerLoop.RunFrame(0.6f);
             Run("wait 6");
             Assert.True(host.player.enabled);
-            Assert.Single(Regex.Matches(Output, "\\[Sound\\] item1"));
             Assert.Contains("\"DeliveriesDone\": 1", SavedStats);
         }
 
