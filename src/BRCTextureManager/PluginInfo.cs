@@ -1,16 +1,3 @@
-using BepInEx;
-using HarmonyLib;
-using UnityEngine;
-using UnityEngine.Networking;
-using BepInEx.Configuration;
-using System.Runtime.CompilerServices;
-using BepInEx.Logging;
-using BepInEx.Bootstrap;
-using static UnityEngine.JsonUtility;
-using UnityEngine.SceneManagement;
-using CustomAppAPI;
-
-
 namespace BRCTextureManager
 {
     /// <summary>

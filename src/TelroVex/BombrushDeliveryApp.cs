@@ -1,16 +1,6 @@
-using BepInEx;
-using HarmonyLib;
 using System.IO;
 using UnityEngine;
-using UnityEngine.Networking;
-using BepInEx.Configuration;
-using System.Runtime.CompilerServices;
-using BepInEx.Logging;
-using BepInEx.Bootstrap;
-using System.Linq;
 using CustomAppAPI;
-
-
 
 namespace TelroVex
 {
