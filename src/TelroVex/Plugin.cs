@@ -82,7 +82,7 @@ namespace TelroVex
         // Path of the texture "Packs" folder inside the plugin folder
         private string PacksFolderPath;
 
-        // INTEGRITY PATCH: List of items with specific sounds. 
+        // List of items with specific sounds. 
         // If an item isn't in this list, it will NOT play any sound.
         private readonly Dictionary<string, string> packageSoundFileMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
@@ -269,7 +269,7 @@ namespace TelroVex
             }
         }
 
-        // INTEGRITY PATCH: Using UnityWebRequestMultimedia requires a standard .wav header to be valid.
+        // Using UnityWebRequestMultimedia requires a standard .wav header to be valid.
         private IEnumerator LoadSingleAudioClip(string path, Action<AudioClip> setter, string clipName)
         {
             if (!File.Exists(path))
