@@ -127,8 +127,7 @@ namespace TelroVex
             // Packs resolve under the plugin path, sounds under config/../plugins/BrineVel, and
             // locations under config/Locations.
             PacksFolderPath = Path.Combine(Paths.PluginPath, "BrineVel", "Packs");
-            string configRootPath = Paths.ConfigPath;
-            string pluginBasePath = Path.Combine(configRootPath, "..", "plugins", "BrineVel");
+            string pluginBasePath = Path.Combine(Paths.ConfigPath, "..", "plugins", "BrineVel");
             string soundsPath = Path.Combine(pluginBasePath, "Sounds");
 
             completionAudioPath = Path.Combine(soundsPath, "delivery_complete.wav");
@@ -189,10 +188,9 @@ namespace TelroVex
                     LoadDeliveryLocations();
 
                     // Look up the reflection field once to avoid runtime exceptions
-                    Type playerType = typeof(Reptile.Player);
                     // The field is looked up once here. A null result only disables the victory
                     // dance.
-                    animField = playerType.GetField("anim", BindingFlags.Instance | BindingFlags.NonPublic);
+                    animField = typeof(Reptile.Player).GetField("anim", BindingFlags.Instance | BindingFlags.NonPublic);
                     if (animField == null)
                     {
                         Logger.LogError("Reflection failed: Could not find private field 'anim' on Reptile.Player.");
@@ -483,12 +481,11 @@ namespace TelroVex
                 else
                 {
                     string actionType = isPickingUp ? "<color=#33CCFF>PICKUP</color>" : "<color=#33CCFF>DROPOFF</color>";
-                    string locationName = target.LocationName;
 
                     if (!isPickingUp)
                         actionType = $"<color=#33CCFF>DROPOFF</color> (<color=#FFFFAD>{deliveryPackageName}</color>)";
 
-                    DisplayDistance($"{actionType}: Go to <color=#AAFFDD>{locationName}</color>", 1.0f);
+                    DisplayDistance($"{actionType}: Go to <color=#AAFFDD>{target.LocationName}</color>", 1.0f);
                 }
             }
         }
@@ -503,8 +500,7 @@ namespace TelroVex
             // number, and negative totals stay whole numbers.
             if (tb >= 1000f)
             {
-                float rounded = tb / 1000f;
-                tbShort = rounded.ToString("F1", CultureInfo.InvariantCulture) + "K";
+                tbShort = (tb / 1000f).ToString("F1", CultureInfo.InvariantCulture) + "K";
             }
             else
             {
@@ -517,8 +513,7 @@ namespace TelroVex
             else
                 dd = currentStats.DeliveriesDone.ToString();
 
-            string streakDisplay = currentStats.BestTimeTrialStreak.ToString();
-            string trialInfo = isTimeTrialActive ? $" | <color=#FFEE00>Current Time Trial: {timeTrialDeliveriesCount}</color>" : $" | Best 30m Streak: <color=#FFD700>{streakDisplay}</color>";
+            string trialInfo = isTimeTrialActive ? $" | <color=#FFEE00>Current Time Trial: {timeTrialDeliveriesCount}</color>" : $" | Best 30m Streak: <color=#FFD700>{currentStats.BestTimeTrialStreak}</color>";
 
             string stats = $"<color=#5555FF>Stats:</color> Done: <color=#AAFFDD>{dd}</color>, Boost: <color=#AAFFDD>{tbShort}</color>" + trialInfo;
 
@@ -856,8 +851,7 @@ namespace TelroVex
             // compared directly even when they lie on different stages. For example, 150 m to the
             // pickup plus 350 m to the dropoff gives 500 m, a reward of 1000, and 2000 with the
             // Hyperfunk bonus.
-            float totalReward = deliveryDistanceTotal * 2.0f;
-            float finalReward = totalReward;
+            float finalReward = deliveryDistanceTotal * 2.0f;
             string extraMsg = "";
             AudioClip selectedExtraSound = null;
 
@@ -933,9 +927,8 @@ namespace TelroVex
             string tbShort;
             if (totalBoost >= 1000f)
             {
-                float rounded = totalBoost / 1000f;
                 // CultureInfo.InvariantCulture keeps 'F1' printing a literal decimal point (.) on every system locale.
-                tbShort = rounded.ToString("F1", CultureInfo.InvariantCulture) + "K";
+                tbShort = (totalBoost / 1000f).ToString("F1", CultureInfo.InvariantCulture) + "K";
             }
             else
             {
@@ -996,9 +989,8 @@ namespace TelroVex
             if (animationPlayed)
             {
                 float elapsedTime = 0f;
-                float waitingDuration = waitDuration;
 
-                while (elapsedTime < waitingDuration)
+                while (elapsedTime < waitDuration)
                 {
                     // Position and velocity are re-pinned every frame while the player component
                     // is disabled, so the player stays still for the whole dance.
