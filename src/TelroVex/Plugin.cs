@@ -494,17 +494,17 @@ namespace TelroVex
         {
             if (player == null) return;
 
-            float tb = currentStats.TotalBoost;
+            float totalBoost = currentStats.TotalBoost;
             string tbShort;
             // For example, 12345 boost shows as "12.3K". Values below 1000 are rounded to a whole
             // number, and negative totals stay whole numbers.
-            if (tb >= 1000f)
+            if (totalBoost >= 1000f)
             {
-                tbShort = (tb / 1000f).ToString("F1", CultureInfo.InvariantCulture) + "K";
+                tbShort = (totalBoost / 1000f).ToString("F1", CultureInfo.InvariantCulture) + "K";
             }
             else
             {
-                tbShort = Mathf.RoundToInt(tb).ToString();
+                tbShort = Mathf.RoundToInt(totalBoost).ToString();
             }
 
             string dd;
@@ -545,7 +545,7 @@ namespace TelroVex
             deliveryTargetPoint = null;
             ResetMapMarkers();
 
-            string ccMsg = "<color=#FF4444>DELIVERY CANCELLED.</color>";
+            string cancelMsg = "<color=#FF4444>DELIVERY CANCELLED.</color>";
 
             if (FeeModeEnabled.Value)
             {
@@ -555,7 +555,7 @@ namespace TelroVex
                 currentStats.TotalBoost += cancelPenalty;
                 SaveStats();
 
-                ccMsg += " | <color=#FF0000>—2000 Boost Units Discounted</color>";
+                cancelMsg += " | <color=#FF0000>—2000 Boost Units Discounted</color>";
 
                 if (customIncomingClip != null && audioSource != null) audioSource.PlayOneShot(customIncomingClip);
             }
@@ -567,7 +567,7 @@ namespace TelroVex
             // Set message override to prevent closure right after cancellation
             messageOverrideTime = Time.time + 4.0f;
 
-            player.ShowInformation(ccMsg, 4f);
+            player.ShowInformation(cancelMsg, 4f);
             Logger.LogInfo("BombrushDelivery mission cancelled by user.");
         }
 
@@ -665,8 +665,8 @@ namespace TelroVex
                     try
                     {
                         string filename = Path.GetFileNameWithoutExtension(file);
-                        int sceneID = GetStageIDFromFilename(filename);
-                        if (sceneID == -1)
+                        int stageID = GetStageIDFromFilename(filename);
+                        if (stageID == -1)
                         {
                             continue;
                         }
@@ -689,7 +689,7 @@ namespace TelroVex
                             {
                                 Position = new Vector3(x, y, z),
                                 LocationName = filename,
-                                StageID = sceneID
+                                StageID = stageID
                             });
                             loadedCount++;
                         }
@@ -1082,12 +1082,12 @@ namespace TelroVex
         private IEnumerator DelayedSkyboxReplacement(string packPath)
         {
             // Number of attempts before giving up
-            const int frameTimeout = 10;
+            const int maxAttempts = 10;
             // Up to 10 attempts, 0.05 s apart, so about half a second in total. Exceptions are
             // swallowed and count as a failed attempt.
             float waitDuration = 0.05f;
 
-            for (int i = 1; i <= frameTimeout; ++i)
+            for (int i = 1; i <= maxAttempts; ++i)
             {
                 bool foundSkybox = false;
 
