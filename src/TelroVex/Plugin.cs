@@ -1054,7 +1054,7 @@ namespace TelroVex
             string selectedPackName = ActivePackName.Value;
             if (string.IsNullOrEmpty(selectedPackName)) return;
 
-            string packPath = Path.Combine(Paths.PluginPath, "BrineVel", "Packs", selectedPackName);
+            string packPath = Path.Combine(PacksFolderPath, selectedPackName);
 
             // Ensure the pack directory exists so users can drop files in later without restarting
             if (!Directory.Exists(packPath))
