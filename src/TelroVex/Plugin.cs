@@ -1081,7 +1081,6 @@ namespace TelroVex
 
         private IEnumerator DelayedSkyboxReplacement(string packPath)
         {
-            // Number of attempts before giving up
             const int maxAttempts = 10;
             // Up to 10 attempts, 0.05 s apart, so about half a second in total. Exceptions are
             // swallowed and count as a failed attempt.
